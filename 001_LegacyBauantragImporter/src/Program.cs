@@ -31,8 +31,9 @@ namespace Legacy_Bauantrag_Importer
 
         private static void Main(string[] args)
         {
-            // UTF-8 so umlauts in names and roles survive when the caller reads stdout.
-            Console.OutputEncoding = System.Text.Encoding.UTF8;
+            // UTF-8 so umlauts in names and roles survive when the caller reads stdout; without a
+            // byte order mark, so the output starts with the path or the JSON itself.
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             logger.Info("Altdaten Import gestartet");
 
             if (args.Length == 0)

@@ -1,4 +1,3 @@
-using BookmarkReplacerUtility.Services;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
