@@ -129,6 +129,31 @@ namespace Bauantrag.Tests
         }
 
         [Fact]
+        public void ReplaceValuesExcelCreatesMissingCellsSkipsForeignNamesAndKeepsSheetOrder()
+        {
+            var template = Path.Combine(resultDir, "luecken.xlsx");
+            File.Copy(Cli.Data("vorlage.xlsx"), template);
+            using (var doc = SpreadsheetDocument.Open(template, true))
+            {
+                var sheet = ((WorksheetPart)doc.WorkbookPart.GetPartById("rId1")).Worksheet;
+                sheet.Descendants<S.Cell>().Single(c => c.CellReference == "B3").Remove();
+                sheet.Append(new S.WorksheetExtensionList());
+                doc.WorkbookPart.Workbook.DefinedNames.Append(new S.DefinedName("[1]Extern!$A$1") { Name = "Extern" }, new S.DefinedName("Nirgends!$A$1") { Name = "Fremd" });
+            }
+
+            var result = Replace("excel", template, "{\"BH_Ort\":\"Hennef\"}", Cli.Data("logo.png"), "Logo");
+
+            using (var doc = SpreadsheetDocument.Open(result, false))
+            {
+                var sheet = ((WorksheetPart)doc.WorkbookPart.GetPartById("rId1")).Worksheet;
+                var row = sheet.Descendants<S.Row>().Single(r => r.RowIndex == 3);
+                var index = int.Parse(row.Elements<S.Cell>().Single(c => c.CellReference == "B3").CellValue.Text);
+                Assert.Equal("Hennef", doc.WorkbookPart.SharedStringTablePart.SharedStringTable.Elements<S.SharedStringItem>().ElementAt(index).InnerText);
+                Assert.Equal(new[] { "sheetData", "drawing", "extLst" }, sheet.ChildElements.Select(e => e.LocalName));
+            }
+        }
+
+        [Fact]
         public void ChecksBeforeTheWorkEndWithTheirExitCodes()
         {
             var docx = Cli.Data("vorlage.docx");

@@ -63,6 +63,9 @@ namespace Bauantrag.Tests
             Assert.Equal(5, Cli.Run(Exe, null, "export").ExitCode);
             Assert.Equal(5, Cli.Run(Exe, null, "import").ExitCode);
             Assert.Equal(3, Cli.Run(Exe, null, "import", Cli.Data("missing.mdb")).ExitCode);
+            var (exitCode, output) = Cli.Run(Exe, null, "import", Cli.Data("logo.png"));
+            Assert.Equal(4, exitCode);
+            Assert.Empty(output);
             Assert.Equal(2, Cli.Run(Exe, NewTempDir(), "getdbpath").ExitCode);
         }
 

@@ -16,8 +16,7 @@ namespace Legacy_Bauantrag_Importer
         private static Logger logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Process exit codes read by the caller; NotInstalled and CantOpenDB are never returned by
-        /// this code.
+        /// Process exit codes read by the caller; NotInstalled is never returned by this code.
         /// </summary>
         enum ExitCode
         {
@@ -103,8 +102,7 @@ namespace Legacy_Bauantrag_Importer
             var projects = new List<Project>();
             var contacts = new List<Contact>();
             var legacy_parser = new LegacyDBParser();
-            // Any error while reading is only logged; the program still writes the data gathered
-            // so far and exits with Success.
+            // Any error while reading ends the program with CantOpenDB, before any data is written.
             using (var conn = new OleDbConnection())
             {
                 try
@@ -162,6 +160,7 @@ namespace Legacy_Bauantrag_Importer
                 catch (Exception ex)
                 {
                     logger.Debug("Fehler beim Import: {0}", ex.Message);
+                    Environment.Exit((int)ExitCode.CantOpenDB);
                 }
             }
             // Runs after the connection is closed because it only needs the lists in memory.

@@ -49,13 +49,17 @@ namespace BookmarkReplacerUtility
             // copy and the template on disk stays unchanged between calls.
             var tempCopy = CreateTemporaryCopy(filePath);
 
-            var bookmarks = CheckFileForRoles(values, tempCopy);
+            try
+            {
+                var bookmarks = CheckFileForRoles(values, tempCopy);
 
-            // The copy is deleted only on the normal path; if CheckFileForRoles throws, the
-            // temporary file remains in the temp folder.
-            DeleteTemporaryCopy(tempCopy);
-
-            return bookmarks.ToArray();
+                return bookmarks.ToArray();
+            }
+            finally
+            {
+                // The copy is deleted also when CheckFileForRoles throws.
+                DeleteTemporaryCopy(tempCopy);
+            }
         }
 
         /// <summary>
@@ -77,22 +81,27 @@ namespace BookmarkReplacerUtility
 
             var tempCopy = CreateTemporaryCopy(filePath);
 
-            // Text is inserted before the image so that both edits land in the same copy that is
-            // read back below.
-            InsertTextBookmarks(values, tempCopy);
+            try
+            {
+                // Text is inserted before the image so that both edits land in the same copy that
+                // is read back below.
+                InsertTextBookmarks(values, tempCopy);
             
-            // Both the path and the marker are needed to place a picture, so if either is blank
-            // the image step is skipped silently.
-            if (!string.IsNullOrWhiteSpace(imagePath) && !string.IsNullOrWhiteSpace(imageMarker))
-                InsertImageBookmarks(tempCopy, imagePath, imageMarker);
+                // Both the path and the marker are needed to place a picture, so if either is blank
+                // the image step is skipped silently.
+                if (!string.IsNullOrWhiteSpace(imagePath) && !string.IsNullOrWhiteSpace(imageMarker))
+                    InsertImageBookmarks(tempCopy, imagePath, imageMarker);
 
-            // The bytes are read before the copy is deleted, so the caller gets the finished
-            // document without keeping any file on disk.
-            var document = File.ReadAllBytes(tempCopy);
+                // The bytes are read before the copy is deleted, so the caller gets the finished
+                // document without keeping any file on disk, also when a step throws.
+                var document = File.ReadAllBytes(tempCopy);
 
-            DeleteTemporaryCopy(tempCopy);
-
-            return document;
+                return document;
+            }
+            finally
+            {
+                DeleteTemporaryCopy(tempCopy);
+            }
         }
         
         /// <summary>

@@ -76,15 +76,16 @@ namespace BookmarkReplacerUtility
 
                 foreach (DefinedNameVal name in definedNames)
                 {
-                    // The worksheet is looked up for every defined name, even names that are never
-                    // used. First() throws if a name refers to a sheet that does not exist.
-                    WorksheetPart workSheetpart = GetWorkSheetPart(spreadSheet.WorkbookPart, name);
-
                     // Check if defined name is defined in the provided input object
                     if (values.Keys.Any(x => x.ToUpper() == name.Key.ToUpper()))
                     {
-                        // Open the specified cell
-                        Cell cell = GetCell(workSheetpart, name.StartColumn, name.StartRow);
+                        // The worksheet is looked up only for names that are used, so names on
+                        // other workbooks or missing sheets do not matter. First() throws for such
+                        // a name when it is used.
+                        WorksheetPart workSheetpart = GetWorkSheetPart(spreadSheet.WorkbookPart, name);
+
+                        // Open the specified cell, or create it when the sheet XML has none
+                        Cell cell = GetCell(workSheetpart, name.StartColumn, name.StartRow) ?? InsertCell(workSheetpart, name.StartColumn, name.StartRow);
 
                         // Get the injected value
                         int index = InsertSharedStringItem(values.FirstOrDefault(x => x.Key.ToUpper() == name.Key.ToUpper()).Value, sstpart);
@@ -198,10 +199,14 @@ namespace BookmarkReplacerUtility
                             // the picture XML.
                             drawingPart.DeletePart(existingPart);
 
-                            // The replacement part is always created as JPEG, whatever the format
-                            // of the supplied file.
-                            ImagePart imagePart = drawingPart.AddImagePart(ImagePartType.Jpeg, embedId);
-                            using (FileStream stream = new FileStream(imagePath, FileMode.Open))
+                            // The replacement part gets the type detected in the file content.
+                            ImagePartType imageType;
+                            using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(imagePath))
+                            {
+                                imageType = GetImageType(image.RawFormat);
+                            }
+                            ImagePart imagePart = drawingPart.AddImagePart(imageType, embedId);
+                            using (FileStream stream = new FileStream(imagePath, FileMode.Open, FileAccess.Read))
                             {
                                 imagePart.FeedData(stream);
                             }
@@ -287,7 +292,7 @@ namespace BookmarkReplacerUtility
         /// <param name="rowNumber"></param>
         public static void AddImage(WorksheetPart worksheetPart, string imagePath, int colNumber, int rowNumber)
         {
-            using (FileStream stream = new FileStream(imagePath, FileMode.Open))
+            using (FileStream stream = new FileStream(imagePath, FileMode.Open, FileAccess.Read))
             {
                 MemoryStream mstream = new MemoryStream();
 
@@ -304,11 +309,11 @@ namespace BookmarkReplacerUtility
                 }
 
                 // The worksheet needs exactly one Drawing element carrying the relationship id of
-                // its drawings part. It is appended only once, so a second image on the same sheet
-                // reuses it.
+                // its drawings part. It is added only once, in its schema place, so a second image
+                // on the same sheet reuses it.
                 if (!worksheetPart.Worksheet.ChildElements.OfType<Drawing>().Any())
                 {
-                    worksheetPart.Worksheet.Append(new Drawing { Id = worksheetPart.GetIdOfPart(drawingsPart) });
+                    worksheetPart.Worksheet.AddChild(new Drawing { Id = worksheetPart.GetIdOfPart(drawingsPart) });
                 }
 
                 // Create the worksheet drawing
@@ -416,6 +421,30 @@ namespace BookmarkReplacerUtility
             return cells.FirstOrDefault();
         }
         
+        /// <summary>
+        /// Creates an empty cell in a worksheet, and its row if needed, keeping rows and cells in order
+        /// </summary>
+        /// <param name="worksheetPart"></param>
+        /// <param name="startCol"></param>
+        /// <param name="startRow"></param>
+        /// <returns></returns>
+        private static Cell InsertCell(WorksheetPart worksheetPart, string startCol, string startRow)
+        {
+            SheetData sheetData = worksheetPart.Worksheet.GetFirstChild<SheetData>();
+            uint rowIndex = uint.Parse(startRow);
+            // The new row or cell goes before the first one that follows it; InsertBefore appends
+            // when there is none.
+            Row row = sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex.Value >= rowIndex);
+            if (row == null || row.RowIndex.Value != rowIndex)
+            {
+                row = sheetData.InsertBefore(new Row { RowIndex = rowIndex }, row);
+            }
+
+            int? colIndex = GetColumnIndex(startCol);
+            Cell nextCell = row.Elements<Cell>().FirstOrDefault(c => GetColumnIndex(new string(c.CellReference.Value.TakeWhile(char.IsLetter).ToArray())) > colIndex);
+            return row.InsertBefore(new Cell { CellReference = startCol + startRow }, nextCell);
+        }
+
         /// <summary>
         /// Convert an excel defined name column to an index
         /// </summary>

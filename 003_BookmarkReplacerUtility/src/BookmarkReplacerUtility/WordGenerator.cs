@@ -100,24 +100,31 @@ namespace BookmarkReplacerUtility
         protected override void InsertImageBookmarks(string filePath, string imagePath, string imageMarker)
         {
             var wordApplication = new Microsoft.Office.Interop.Word.Application();
-            var wordDocuments = wordApplication.Documents;
-            var wordDocument = wordDocuments.Open(filePath);
-
-            foreach (Microsoft.Office.Interop.Word.ContentControl item in wordDocument.ContentControls)
+            try
             {
-                if (item.Tag == imageMarker)
+                var wordDocuments = wordApplication.Documents;
+                var wordDocument = wordDocuments.Open(filePath);
+
+                foreach (Microsoft.Office.Interop.Word.ContentControl item in wordDocument.ContentControls)
                 {
-                    // AddPicture takes its optional arguments by reference as objects, so each
-                    // value is boxed into a local first.
-                    object range = item.Range;
-                    object linkToFile = false;
-                    object saveWithDocument = true;
-                    wordDocument.InlineShapes.AddPicture(imagePath, ref linkToFile, ref saveWithDocument, ref range);
+                    if (item.Tag == imageMarker)
+                    {
+                        // AddPicture takes its optional arguments by reference as objects, so each
+                        // value is boxed into a local first.
+                        object range = item.Range;
+                        object linkToFile = false;
+                        object saveWithDocument = true;
+                        wordDocument.InlineShapes.AddPicture(imagePath, ref linkToFile, ref saveWithDocument, ref range);
+                    }
                 }
+                wordDocument.Save();
+                wordDocument.Close();
             }
-            wordDocument.Save();
-            wordDocument.Close();
-            wordApplication.Quit();
+            finally
+            {
+                // Quit also when opening or inserting throws, so no hidden instance keeps the file.
+                wordApplication.Quit();
+            }
         }
 
         /// <summary>
@@ -271,7 +278,10 @@ namespace BookmarkReplacerUtility
                                             run.Append(new Break());
                                         }
                                         first = false;
-                                        var t = new Text(line);
+                                        var t = new Text(line)
+                                        {
+                                            Space = SpaceProcessingModeValues.Preserve
+                                        };
                                         run.Append(t);
                                     }
                                     // Inserted right after the run holding the separate char,
