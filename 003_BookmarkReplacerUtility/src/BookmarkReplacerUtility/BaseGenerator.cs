@@ -93,13 +93,14 @@ namespace BookmarkReplacerUtility
                     InsertImageBookmarks(tempCopy, imagePath, imageMarker);
 
                 // The bytes are read before the copy is deleted, so the caller gets the finished
-                // document without keeping any file on disk, also when a step throws.
+                // document without keeping any file on disk.
                 var document = File.ReadAllBytes(tempCopy);
 
                 return document;
             }
             finally
             {
+                // The copy is deleted also when a step throws.
                 DeleteTemporaryCopy(tempCopy);
             }
         }
