@@ -23,7 +23,7 @@ namespace Bauantrag.Tests
         public void GetDbPathPrintsTheDatabaseOfTheSetupFile()
         {
             // The section header is taken from the line of Program.cs that checks it.
-            var source = File.ReadAllLines(Path.Combine(Cli.Dir, "..", "..", "..", "..", "001_LegacyBauantragImporter", "src", "Program.cs"));
+            var source = File.ReadAllLines(Path.Combine(Cli.Dir, "..", "..", "..", "..", "LegacyBauantragImporter", "src", "Program.cs"));
             var header = Regex.Match(source.First(l => l.Contains("line.StartsWith(\"[")), "\"(\\[.*\\])\"").Groups[1].Value;
             var work = NewTempDir();
             var database = Path.Combine(work, "collections", "PCB.MDB");
