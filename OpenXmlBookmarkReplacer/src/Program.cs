@@ -155,10 +155,10 @@ namespace OpenXmlBookmarkReplacer
             if (!File.Exists(templateFile))
                 Exit(ExitCode.FileNotFound);
 
-            var resultFile = args[2];
+            var resultDirectory = args[2];
             // Only the directory is checked; the file name is combined with it unchecked and an
             // existing file is overwritten.
-            if (!Directory.Exists(resultFile))
+            if (!Directory.Exists(resultDirectory))
                 Exit(ExitCode.ResultDirectoryNotFound);
 
             var resultFilename = args[3];
@@ -205,7 +205,7 @@ namespace OpenXmlBookmarkReplacer
 
             try
             {
-                File.WriteAllBytes(Path.Combine(resultFile, resultFilename), documentData);
+                File.WriteAllBytes(Path.Combine(resultDirectory, resultFilename), documentData);
             }
             catch (Exception x)
             {

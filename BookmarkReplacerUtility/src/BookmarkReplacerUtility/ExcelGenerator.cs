@@ -18,13 +18,13 @@ namespace BookmarkReplacerUtility
         /// <returns>Roles with a value matching a defined name in the document</returns>
         protected override HashSet<string> CheckFileForRoles(Dictionary<string, string[]> values, string filePath)
         {
-            HashSet<string> invalidRoles = new HashSet<string>();
+            HashSet<string> foundRoles = new HashSet<string>();
             using (SpreadsheetDocument spreadSheet = SpreadsheetDocument.Open(filePath, false))
             {
                 // A workbook with no DefinedNames element yields an empty set.
                 if (!spreadSheet.WorkbookPart.Workbook.ChildElements.Any(element => element is DefinedNames))
                 {
-                    return invalidRoles;
+                    return foundRoles;
                 }
 
                 List<DefinedNameVal> definedNames = GetDefinedNameValues(spreadSheet);
@@ -43,12 +43,12 @@ namespace BookmarkReplacerUtility
                         // Convert to lower case to compare
                         if (role.Value.Select(val => val.ToLower()).Contains(definedName))
                         {
-                            invalidRoles.Add(role.Key);
+                            foundRoles.Add(role.Key);
                         }
                     }
                 }
             }
-            return invalidRoles;
+            return foundRoles;
         }
 
         /// <summary>

@@ -296,18 +296,18 @@ namespace BookmarkReplacerUtility
                         {
                             // Any runs between the new result run and the field end run are old
                             // result fragments and are deleted.
-                            var fcsep = newElement.ElementsAfter();
-                            if (fcsep != null && fcsep.Any())
+                            var elementsAfterResult = newElement.ElementsAfter();
+                            if (elementsAfterResult != null && elementsAfterResult.Any())
                             {
-                                var fcsepnext = fcsep
+                                var fieldEndRun = elementsAfterResult
                                     .Where(e => e is Run && e.Descendants().Any(ed => ed is FieldChar && (ed as FieldChar).FieldCharType == FieldCharValues.End))
                                     .FirstOrDefault();
 
-                                if (fcsepnext != null)
+                                if (fieldEndRun != null)
                                 {
                                     // Intersecting restricts removal to siblings after the result
                                     // run that also come before the end run.
-                                    var list = fcsepnext.ElementsBefore().Intersect(fcsep).ToList();
+                                    var list = fieldEndRun.ElementsBefore().Intersect(elementsAfterResult).ToList();
 
                                     foreach (var item in list)
                                     {
