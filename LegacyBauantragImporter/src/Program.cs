@@ -202,8 +202,6 @@ namespace Legacy_Bauantrag_Importer
         /// </summary>
         private static string GetPathToDB(bool only_check_is_installed = false)
         {
-            string path = null;
-
             try
             {
                 var all_lines = System.IO.File.ReadAllLines(Program.PathSysFile);
@@ -234,7 +232,7 @@ namespace Legacy_Bauantrag_Importer
             catch
             {
             }
-            return path;
+            return null;
         }
     }
 }

@@ -51,9 +51,7 @@ namespace BookmarkReplacerUtility
 
             try
             {
-                var bookmarks = CheckFileForRoles(values, tempCopy);
-
-                return bookmarks.ToArray();
+                return CheckFileForRoles(values, tempCopy).ToArray();
             }
             finally
             {
@@ -94,9 +92,7 @@ namespace BookmarkReplacerUtility
 
                 // The bytes are read before the copy is deleted, so the caller gets the finished
                 // document without keeping any file on disk.
-                var document = File.ReadAllBytes(tempCopy);
-
-                return document;
+                return File.ReadAllBytes(tempCopy);
             }
             finally
             {

@@ -125,9 +125,6 @@ namespace BookmarkReplacerUtility
                 {
                     WorksheetPart workSheetpart = GetWorkSheetPart(spreadSheet.WorkbookPart, name);
 
-                    // Open the specified cell
-                    Cell cell = GetCell(workSheetpart, name.StartColumn, name.StartRow);
-
                     // The start row must be numeric text, otherwise int.Parse throws.
                     int startRow = int.Parse(name.StartRow);
                     int? colNumber = GetColumnIndex(name.StartColumn);
@@ -192,8 +189,7 @@ namespace BookmarkReplacerUtility
                         // drawing is not altered while its pictures are being enumerated.
                         foreach (string embedId in embedIds)
                         {
-                            OpenXmlPart existingPart = null;
-                            existingPart = drawingPart.GetPartById(embedId);
+                            OpenXmlPart existingPart = drawingPart.GetPartById(embedId);
                             // The old part is deleted before the new one is added under the same
                             // id. This keeps every Blip pointing at that id valid without editing
                             // the picture XML.

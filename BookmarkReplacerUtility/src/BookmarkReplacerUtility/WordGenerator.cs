@@ -211,11 +211,9 @@ namespace BookmarkReplacerUtility
 
                     if (bmEnd != null)
                     {
-                        FieldChar fc = null;
-
                         // Searches from the first sibling after the bookmark start; what kind of
                         // element that is decides where the separate field char is searched for.
-                        fc = Find_fc_seperate(bmStart.ElementsAfter().FirstOrDefault(), bmStart);
+                        FieldChar fc = Find_fc_seperate(bmStart.ElementsAfter().FirstOrDefault(), bmStart);
                         OpenXmlElement newElement = null;
 
                         if (fc != null)
