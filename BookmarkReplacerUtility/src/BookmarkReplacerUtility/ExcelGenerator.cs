@@ -340,7 +340,7 @@ namespace BookmarkReplacerUtility
 
                 // The new drawing id is one more than the largest existing id on this drawing, or
                 // 1 when the drawing has none, so ids stay unique within the sheet.
-                uint imageID = (uint)(worksheetDrawing.Descendants<DocumentFormat.OpenXml.Drawing.Spreadsheet.NonVisualDrawingProperties>().Count() > 0 ? worksheetDrawing.Descendants<DocumentFormat.OpenXml.Drawing.Spreadsheet.NonVisualDrawingProperties>().Max(p => p.Id) + 1 : 1);
+                uint imageID = worksheetDrawing.Descendants<DocumentFormat.OpenXml.Drawing.Spreadsheet.NonVisualDrawingProperties>().Count() > 0 ? worksheetDrawing.Descendants<DocumentFormat.OpenXml.Drawing.Spreadsheet.NonVisualDrawingProperties>().Max(p => p.Id) + 1 : 1;
 
                 // Append the image to the drawing sheet
                 DocumentFormat.OpenXml.Drawing.Spreadsheet.OneCellAnchor oneCellAnchor = new DocumentFormat.OpenXml.Drawing.Spreadsheet.OneCellAnchor(
